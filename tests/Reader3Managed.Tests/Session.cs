@@ -40,6 +40,13 @@ namespace Reader3Managed.Tests
             return Discovered.Single(d => d.SerialNumber == serial);
         }
 
+        internal EpdStatus ReadStatus()
+        {
+            EpdStatus status;
+            Epd.EndReadStatus(Epd.BeginReadStatus(), out status);
+            return status;
+        }
+
         internal static void Refused(DllReturnCode code, Action action)
         {
             Assert.Equal(code, Assert.Throws<EpdException>(action).ErrorCode);
