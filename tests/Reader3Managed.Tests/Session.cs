@@ -47,6 +47,11 @@ namespace Reader3Managed.Tests
             return status;
         }
 
+        internal bool Operating(OperatingStatusFlags flags)
+        {
+            return ReadStatus().OperatingStatus.HasFlag(flags);
+        }
+
         internal static void Refused(DllReturnCode code, Action action)
         {
             Assert.Equal(code, Assert.Throws<EpdException>(action).ErrorCode);
