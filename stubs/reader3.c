@@ -81,7 +81,7 @@ typedef void (*CompletionCb)(void *h, void *token);
 typedef struct {
     Ident id;
     int present, connected;
-    IdentCb on_connect, on_disconnect;
+    IdentCb on_disconnect;
     uint32_t serial, made, base_time, base[NCOUNT], peak_time[NMEAS], log_level;
     uint32_t op, fault, alarm;
     uint16_t issues, det[NCOUNT], rate_off[NMEAS], display[NMENU], battery_low[2];
@@ -486,6 +486,7 @@ int R3_Open(const char *port, DiscoveryCb discovered, IdentCb removed, void **ha
     if (!port || !*port) return INVALID_PORT_NAME;
     r = calloc(1, sizeof(Reader));
     strncpy(buf, spec && *spec ? spec : "1001:Mk3BetaGamma", sizeof buf - 1);
+    buf[sizeof buf - 1] = 0;
     for (item = strtok_r(buf, ",", &save); item && r->count < MAX_EPDS; item = strtok_r(NULL, ",", &save)) {
         uint8_t type = 4;
         if ((colon = strchr(item, ':'))) {
@@ -573,7 +574,6 @@ int R3_Connect(void *h, Ident id, IdentCb connected, IdentCb disconnected)
     pthread_mutex_lock(&r->lock);
     if ((e = find(r, id))) {
         e->connected = 1;
-        e->on_connect = connected;
         e->on_disconnect = disconnected;
         post_ident(r, connected, e->id);
     }

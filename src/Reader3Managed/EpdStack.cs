@@ -161,21 +161,13 @@ namespace Reader3Managed
 
         private void OnDiscovered(IntPtr hComms, DiscoveryIdentifier[] ids, int count)
         {
-            EventHandler<DiscoveryEventArgs> handler = EpdsDiscovered;
-            if (handler != null)
-            {
-                handler(this, new DiscoveryEventArgs(Array.ConvertAll(ids, i => new DiscoveryId(i))));
-            }
+            EpdsDiscovered?.Invoke(this, new DiscoveryEventArgs(Array.ConvertAll(ids, i => new DiscoveryId(i))));
         }
 
         private void OnRemoved(IntPtr hComms, DiscoveryIdentifier identifier)
         {
             var id = new DiscoveryId(identifier);
-            EventHandler<ConnectEventArgs> handler = EpdRemoved;
-            if (handler != null)
-            {
-                handler(this, new ConnectEventArgs(id));
-            }
+            EpdRemoved?.Invoke(this, new ConnectEventArgs(id));
             lock (removedIds)
             {
                 removedIds.Add(id);
