@@ -57,6 +57,9 @@ enum { USER = 1, ADMIN = 2, MANUFACTURER = 5 };
 #define EEPROM_BLOCK 64
 #define SCRATCH_SIZE 512
 #define REPLY_MAX 8192
+#define CAPABILITIES 0x0F
+#define MARK "\x03\x01\x00\x02"          /* MarkNumber 3.1, revision 0, build 2 */
+#define FIRMWARE "\x02\x04\x01\xd2\x04"  /* VersionNumber 2.4.1 build 1234 */
 
 typedef struct { uint32_t serial; uint8_t type; } Ident; /* DiscoveryIdentifier, natural layout */
 
@@ -325,17 +328,17 @@ static int run(Epd *e, int cmd, const uint8_t *p, int n, Req *q)
     case ISSUE: e->op |= ISSUED; record(e, RECORD_ISSUE, 0, 0, 0); break;
     case DEISSUE: e->op &= ~ISSUED; record(e, RECORD_RETURN, 0, 0, 0); break;
     case READ_IDENTITIES:
-        put32(q, e->serial); put8(q, e->id.type); put32(q, 0x0F);
-        put(q, "\x03\x01\x00\x02", 4);         /* MarkNumber 3.1, revision 0, build 2 */
-        put(q, "\x02\x04\x01\xd2\x04", 5);     /* VersionNumber 2.4.1 build 1234 */
+        put32(q, e->serial); put8(q, e->id.type); put32(q, CAPABILITIES);
+        put(q, MARK, 4);
+        put(q, FIRMWARE, 5);
         put(q, "stub-r3", 7);
         break;
     case WRITE_SERIAL: e->serial = u32(p); break;
     case READ_SERIAL: put32(q, e->serial); break;
-    case READ_CAPS: put32(q, 0x0F); break;
-    case READ_MARK: put(q, "\x03\x01\x00\x02", 4); break;
+    case READ_CAPS: put32(q, CAPABILITIES); break;
+    case READ_MARK: put(q, MARK, 4); break;
     case READ_TYPE: put8(q, e->id.type); break;
-    case READ_FIRMWARE: put(q, "\x02\x04\x01\xd2\x04", 5); break;
+    case READ_FIRMWARE: put(q, FIRMWARE, 5); break;
     case READ_WEARER:
         id = u16(p);
         CHECK(id < 4);
