@@ -562,7 +562,7 @@ int R3_AwaitRemoval(void *h, Ident id)
     if (!r) return INVALID_COMMS_HANDLE;
     pthread_mutex_lock(&r->lock);
     if ((e = find(r, id))) {
-        e->present = e->connected = 0;
+        e->present = 0; /* a connected EPD stays so until it is disconnected */
         post_ident(r, r->removed, e->id);
     }
     pthread_mutex_unlock(&r->lock);
@@ -589,14 +589,15 @@ int R3_Disconnect(void *h, Ident id, const uint8_t *alarm, int length, uint32_t 
 {
     Reader *r = h;
     Epd *e;
-    int rc = NOT_CONNECTED;
+    int i, rc = NOT_CONNECTED;
     if (!r) return INVALID_COMMS_HANDLE;
     pthread_mutex_lock(&r->lock);
-    if ((e = find(r, id)) && e->connected) {
-        e->connected = 0;
-        post_ident(r, e->on_disconnect, e->id);
-        rc = OK;
-    }
+    for (i = 0; i < r->count; i++)
+        if ((e = &r->epd[i])->connected && e->id.serial == id.serial) {
+            e->connected = 0;
+            post_ident(r, e->on_disconnect, e->id);
+            rc = OK;
+        }
     pthread_mutex_unlock(&r->lock);
     return rc;
 }

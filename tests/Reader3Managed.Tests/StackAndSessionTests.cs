@@ -45,7 +45,7 @@ namespace Reader3Managed.Tests
         [Fact]
         public void LiveEpdObjectsHoldThePortUntilReleased()
         {
-            using (var session = new Session(connect: false))
+            using (var session = new Session())
             {
                 DiscoveryId id = session.Find(1001);
                 var removed = new List<DiscoveryId>();
@@ -55,6 +55,7 @@ namespace Reader3Managed.Tests
 
                 session.Stack.AwaitEpdRemoval(id, true);
                 Assert.Equal(new[] { id }, removed);
+                session.Epd.Disconnect();
                 session.Stack.ReleaseEpd(session.Epd);
                 session.Stack.Close();
                 session.Stack.Open("COM4");
