@@ -299,7 +299,7 @@ static int run(Epd *e, int cmd, const uint8_t *p, int n, Req *q)
         if (p[0] && !(e->op & EPD_ON)) {
             e->op |= EPD_ON;
             e->issues++;
-            if (e->op & CLEAR_ON_ON) memset(e->total, 0, sizeof e->total);
+            if (e->op & CLEAR_ON_ON) { memset(e->total, 0, sizeof e->total); record(e, DOSE_CLEARED, 0, 0, 0); }
             record(e, SWITCH_ON, 0, 0, 0);
         } else if (!p[0] && (e->op & EPD_ON)) {
             e->op &= ~EPD_ON;

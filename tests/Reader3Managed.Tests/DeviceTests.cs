@@ -185,6 +185,7 @@ namespace Reader3Managed.Tests
                 epd.EndWriteDoseProfileInterval(epd.BeginWriteDoseProfileInterval(30));
                 epd.EndReadDoseProfileInterval(epd.BeginReadDoseProfileInterval(), out interval);
                 Assert.Equal(30, interval);
+                epd.EndWriteClearDoseOnSwitchOn(epd.BeginWriteClearDoseOnSwitchOn(true));
                 epd.EndWriteEpdOnOffState(epd.BeginWriteEpdOnOffState(true));
                 epd.EndIssueEPD(epd.BeginIssueEPD());
                 epd.EndWriteDoses(epd.BeginWriteDoses(new[] { new DoseValue { Id = MeasurementId.Meas_Hp07, Value = 1.5f } }));
@@ -194,9 +195,9 @@ namespace Reader3Managed.Tests
 
                 DoseProfileRecordBase[] profile, window;
                 epd.EndReadDoseProfile(epd.BeginReadDoseProfile(), out profile);
-                Assert.Equal(new[] { DoseProfileRecordId.ChangeInterval, DoseProfileRecordId.SwitchOn, DoseProfileRecordId.Issue, DoseProfileRecordId.Dose,
+                Assert.Equal(new[] { DoseProfileRecordId.ChangeInterval, DoseProfileRecordId.DoseCleared, DoseProfileRecordId.SwitchOn, DoseProfileRecordId.Issue, DoseProfileRecordId.Dose,
                     DoseProfileRecordId.DoseCleared, DoseProfileRecordId.Return, DoseProfileRecordId.SwitchOff }, profile.Select(r => r.RecordType));
-                var dose = Assert.IsType<DoseProfileDoseRecord>(profile[3]);
+                var dose = Assert.IsType<DoseProfileDoseRecord>(profile[4]);
                 Assert.Equal(new object[] { MeasurementId.Meas_Hp07, 1.5f }, new object[] { dose.MeasurandId, dose.Dose });
                 Assert.Equal(30u, Assert.IsType<DoseProfileEventRecord>(profile[0]).Info);
                 Assert.All(profile, r => Assert.InRange(r.Time.Utc, start, DateTime.UtcNow.AddSeconds(2)));
