@@ -77,9 +77,9 @@ namespace Reader3Managed
             {
                 token = pending[native];
                 pending.Remove(native);
+                token.Done.Set();
                 Monitor.PulseAll(pending);
             }
-            token.Done.Set();
             token.Callback?.Invoke(token);
         }
 
