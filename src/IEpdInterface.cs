@@ -819,7 +819,7 @@ namespace Reader3Managed.Common
         CompletionToken BeginReadBatteryLowThreshold(BatteryType battType,
             Action<CompletionToken> callback = null);
         void EndReadBatteryLowThreshold(CompletionToken token,
-            out BatteryType battType, out UInt16 minutes);
+            out BatteryType battType, out UInt16 mV);
 
 
         /// <summary>
@@ -906,7 +906,7 @@ namespace Reader3Managed.Common
         CompletionToken BeginReadDisplayTimeout(
             Action<CompletionToken> callback = null);
         void EndReadDisplayTimeout(CompletionToken token,
-            out TimeSpan options);
+            out TimeSpan timeout);
 
 
         /// <summary>

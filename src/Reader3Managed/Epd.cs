@@ -586,11 +586,11 @@ namespace Reader3Managed
         public void EndWriteBatteryLowThreshold(CompletionToken token) => End(token, Command.WriteBatteryLowThreshold);
 
         public CompletionToken BeginReadBatteryLowThreshold(BatteryType battType, Action<CompletionToken> callback = null) => Send(Command.ReadBatteryLowThreshold, callback, Pack(battType));
-        public void EndReadBatteryLowThreshold(CompletionToken token, out BatteryType battType, out UInt16 minutes)
+        public void EndReadBatteryLowThreshold(CompletionToken token, out BatteryType battType, out UInt16 mV)
         {
             Reply reply = End(token, Command.ReadBatteryLowThreshold);
             battType = (BatteryType)reply.ReadByte();
-            minutes = reply.ReadUInt16();
+            mV = reply.ReadUInt16();
         }
 
         public CompletionToken BeginReadVoltages(Action<CompletionToken> callback = null) => Send(Command.ReadVoltages, callback);
@@ -661,9 +661,9 @@ namespace Reader3Managed
         public void EndWriteBacklightEnable(CompletionToken token) => End(token, Command.WriteBacklightEnable);
 
         public CompletionToken BeginReadDisplayTimeout(Action<CompletionToken> callback = null) => Send(Command.ReadDisplayTimeout, callback);
-        public void EndReadDisplayTimeout(CompletionToken token, out TimeSpan options)
+        public void EndReadDisplayTimeout(CompletionToken token, out TimeSpan timeout)
         {
-            options = TimeSpan.FromSeconds(End(token, Command.ReadDisplayTimeout).ReadUInt16());
+            timeout = TimeSpan.FromSeconds(End(token, Command.ReadDisplayTimeout).ReadUInt16());
         }
 
         public CompletionToken BeginWriteDisplayTimeout(TimeSpan timeout, Action<CompletionToken> callback = null) => Send(Command.WriteDisplayTimeout, callback, Pack((ushort)timeout.TotalSeconds));
