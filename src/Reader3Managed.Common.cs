@@ -125,7 +125,7 @@ namespace Reader3Managed.Common
     }
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-    public delegate void DisconnectCallback(IntPtr hComms, DiscoveryIdentifier ids);
+    public delegate void DisconnectCallback(IntPtr hComms, DiscoveryIdentifier id);
 
     [StructLayout(LayoutKind.Sequential, CharSet=CharSet.Ansi, Pack=1)]
     internal struct DisplayAttributeMapData
