@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Reader3Managed;
 
 namespace Reader3Managed.Common
 {
