@@ -7,7 +7,7 @@ using Xunit;
 namespace Reader3Managed.Tests
 {
     /// <summary>
-    /// Jobs 11 to 18: wearer, access, power, display, zones, memory, logs and MK2 mode.
+    /// Wearer, access, power, display, zones, memory, logs and MK2 mode.
     /// </summary>
     public class DeviceTests
     {

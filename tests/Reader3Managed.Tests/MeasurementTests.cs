@@ -9,7 +9,7 @@ using Xunit;
 namespace Reader3Managed.Tests
 {
     /// <summary>
-    /// Jobs 5 to 10: clock, counters, calibration, doses, alarms and status.
+    /// Clock, counters, calibration, doses, alarms and status.
     /// </summary>
     public class MeasurementTests
     {

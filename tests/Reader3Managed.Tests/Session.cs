@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Reader3Managed;
 using Reader3Managed.Common;
 using Reader3Managed.MK2;
 using Xunit;

@@ -2,14 +2,13 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Reader3Managed;
 using Reader3Managed.Common;
 using Xunit;
 
 namespace Reader3Managed.Tests
 {
     /// <summary>
-    /// Jobs 1 to 4: the reader and its port, EPD objects, the session and identity.
+    /// The reader and its port, EPD objects, the session and identity.
     /// </summary>
     public class StackAndSessionTests
     {
